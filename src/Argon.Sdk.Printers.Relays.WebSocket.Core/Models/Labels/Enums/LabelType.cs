@@ -1,0 +1,6 @@
+namespace Argon.Sdk.Printers.Relays.WebSocket.Core.Models.Labels.Enums;
+
+public enum LabelType
+{
+    Inventory
+}

@@ -1,0 +1,12 @@
+namespace Argon.Sdk.Printers.Relays.WebSocket.Core.Infrastructure;
+
+public enum MessageType
+{
+    Unknown,
+    Setup,
+    Heartbeat,
+    Request,
+    Response,
+    Event,
+    Error
+}
