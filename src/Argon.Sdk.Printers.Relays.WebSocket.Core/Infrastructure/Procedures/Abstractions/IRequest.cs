@@ -6,3 +6,5 @@ public interface IRequest : IInbound
 {
     Type ResponseType { get; }
 }
+
+public interface IRequest<TResult> : IRequest;

@@ -52,7 +52,7 @@ internal class InboundConverter
                 },
                 t => t);
 
-    public Procedures.Abstractions.IRequest DeserializeRequest(Events.Inbound inbound, object? rawInbound)
+    public Procedures.Abstractions.IRequest DeserializeRequest(Inbound inbound, object? rawInbound)
     {
         var identifier = new QueryTypeIdentifier(inbound.Identifier, inbound.Version);
         if (!RequestTypesRegistry.TryGetValue(identifier, out var type))
@@ -83,7 +83,7 @@ internal class InboundConverter
         }
     }
 
-    public IEvent DeserializeEvent(Events.Inbound inbound, object? rawInbound)
+    public IEvent DeserializeEvent(Inbound inbound, object? rawInbound)
     {
         var identifier = new QueryTypeIdentifier(inbound.Identifier, inbound.Version);
         if (!EventTypesRegistry.TryGetValue(identifier, out var type))
