@@ -1,6 +1,8 @@
 using System.Reflection;
 using Argon.Sdk.Printers.Relays.WebSocket.Core.Messaging.Abstractions;
+using Argon.Sdk.Printers.Relays.WebSocket.Core.Infrastructure.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Argon.Sdk.Printers.Relays.WebSocket.Core.Messaging.Extensions;
 
@@ -26,6 +28,8 @@ public static class ServiceCollectionExtensions
 
         foreach (var registration in handlerRegistrations)
             services.AddTransient(registration.Service, registration.Implementation);
+
+        services.TryAddTransient<IPrintRelayConnectionRequestHandler, RequestHandlerDispatcher>();
     }
 
     /// <summary>
@@ -47,5 +51,7 @@ public static class ServiceCollectionExtensions
 
         foreach (var registration in handlerRegistrations)
             services.AddTransient(registration.Service, registration.Implementation);
+
+        services.TryAddTransient<IPrintRelayConnectionEventHandler, EventHandlerDispatcher>();
     }
 }
