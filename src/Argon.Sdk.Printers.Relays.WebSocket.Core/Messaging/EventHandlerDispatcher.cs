@@ -1,3 +1,4 @@
+using System.Reflection;
 using Argon.Sdk.Printers.Relays.WebSocket.Core.Infrastructure.Abstractions;
 using Argon.Sdk.Printers.Relays.WebSocket.Core.Messaging.Abstractions;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,8 +13,9 @@ internal sealed class EventHandlerDispatcher(IServiceProvider serviceProvider) :
     public async Task HandleAsync(IEvent @event, IPrintRelayConnection connection, CancellationToken cancellationToken)
     {
         Type handlerType = typeof(IEventHandler<>).MakeGenericType(@event.GetType());
+        MethodInfo handleAsync = handlerType.GetMethod("HandleAsync")!;
 
         foreach (object? handler in serviceProvider.GetServices(handlerType))
-            await (Task)handlerType.GetMethod("HandleAsync")!.Invoke(handler, [@event, connection, cancellationToken])!;
+            await (Task)handleAsync.Invoke(handler, [@event, connection, cancellationToken])!;
     }
 }
