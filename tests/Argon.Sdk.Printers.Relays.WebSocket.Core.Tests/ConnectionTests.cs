@@ -50,6 +50,7 @@ public class ConnectionTests
         Assert.Equal((relayId, "Warehouse"), (accepted.Result.RelayInfo.Id, accepted.Result.RelayInfo.Name));
         Assert.False(refused.IsSuccess);
         Assert.Equal(("UNAUTHORIZED", "Wrong secret."), (refused.Error.Code, refused.Error.Message));
+        Assert.Null(new RequestResult<AuthenticateResponse?>((AuthenticateResponse?)null).Result);
     }
 
     [Fact]

@@ -15,8 +15,8 @@ public class RequestResult<TResult> : RequestResult
     private readonly TResult? _result;
     private readonly RequestError? _error;
 
-    public TResult Result => _result is not null && IsSuccess
-        ? _result
+    public TResult Result => IsSuccess
+        ? _result!
         : throw new InvalidOperationException("Result is not set. Ensure IsSuccess is true before accessing Result.");
 
     public RequestError Error => _error is not null && !IsSuccess
