@@ -360,7 +360,7 @@ public abstract class PrintRelayConnection<TOptions> : IPrintRelayConnection
                         $"Response type {response.GetType().Name} does not match expected response type {request.ResponseType.Name} or is not a valid IRequestResult."
                     );
 
-                Response uuResponse = new Response
+                Response responsePayload = new Response
                 {
                     IsSuccess = false
                 };
@@ -371,20 +371,20 @@ public abstract class PrintRelayConnection<TOptions> : IPrintRelayConnection
                 if (requestResult.IsSuccess)
                 {
                     var resultProperty = requestResultType.GetProperty("Result");
-                    uuResponse.IsSuccess = true;
-                    uuResponse.Result = resultProperty?.GetValue(response);
+                    responsePayload.IsSuccess = true;
+                    responsePayload.Result = resultProperty?.GetValue(response);
                 }
                 else
                 {
                     var errorProperty = requestResultType.GetProperty("Error");
-                    uuResponse.IsSuccess = false;
-                    uuResponse.Error = errorProperty?.GetValue(response) as RequestError;
+                    responsePayload.IsSuccess = false;
+                    responsePayload.Error = errorProperty?.GetValue(response) as RequestError;
                 }
 
                 Message responseMessage = new()
                 {
                     CorrelationId = correlationId,
-                    Payload = uuResponse,
+                    Payload = responsePayload,
                     Timestamp = DateTime.UtcNow,
                     Type = MessageType.Response
                 };
