@@ -12,7 +12,7 @@ namespace Argon.Sdk.Printers.Relays.WebSocket.Core.Infrastructure.Serialization;
 
 internal class InboundConverter
 {
-    private class QueryTypeIdentifier(string command, string version) : Tuple<string, string>(command, version);
+    private class InboundTypeIdentifier(string identifier, string version) : Tuple<string, string>(identifier, version);
 
     /// <summary>
     /// Static caches for reflection-based type resolution.
@@ -26,7 +26,7 @@ internal class InboundConverter
     /// a plugin-like architecture where new types can be added with [Request] or [Event] attributes and
     /// they will be automatically registered and discoverable by the serialization system.
     /// </summary>
-    private static readonly Dictionary<QueryTypeIdentifier, Type> RequestTypesRegistry =
+    private static readonly Dictionary<InboundTypeIdentifier, Type> RequestTypesRegistry =
         Assembly.GetExecutingAssembly()
             .GetTypes()
             .Where(t => t is { IsClass: true } && t.GetCustomAttribute<RequestAttribute>() != null)
@@ -35,11 +35,11 @@ internal class InboundConverter
                 {
                     var attr = t.GetCustomAttribute<RequestAttribute>()
                                ?? throw new InvalidOperationException($"Identifier {t.Name} does not have a RequestAttribute.");
-                    return new QueryTypeIdentifier(attr.Identifier, attr.Version);
+                    return new InboundTypeIdentifier(attr.Identifier, attr.Version);
                 },
                 t => t);
 
-    private static readonly Dictionary<QueryTypeIdentifier, Type> EventTypesRegistry =
+    private static readonly Dictionary<InboundTypeIdentifier, Type> EventTypesRegistry =
         Assembly.GetExecutingAssembly()
             .GetTypes()
             .Where(t => t is { IsClass: true } && t.GetCustomAttribute<EventAttribute>() != null)
@@ -48,13 +48,13 @@ internal class InboundConverter
                 {
                     var attr = t.GetCustomAttribute<EventAttribute>()
                                ?? throw new InvalidOperationException($"Identifier {t.Name} does not have a EventAttribute.");
-                    return new QueryTypeIdentifier(attr.Name, attr.Version);
+                    return new InboundTypeIdentifier(attr.Name, attr.Version);
                 },
                 t => t);
 
     public Procedures.Abstractions.IRequest DeserializeRequest(Inbound inbound, object? rawInbound)
     {
-        var identifier = new QueryTypeIdentifier(inbound.Identifier, inbound.Version);
+        var identifier = new InboundTypeIdentifier(inbound.Identifier, inbound.Version);
         if (!RequestTypesRegistry.TryGetValue(identifier, out var type))
         {
             throw new InvalidRequestTypeException(
@@ -85,7 +85,7 @@ internal class InboundConverter
 
     public IEvent DeserializeEvent(Inbound inbound, object? rawInbound)
     {
-        var identifier = new QueryTypeIdentifier(inbound.Identifier, inbound.Version);
+        var identifier = new InboundTypeIdentifier(inbound.Identifier, inbound.Version);
         if (!EventTypesRegistry.TryGetValue(identifier, out var type))
         {
             throw new InvalidEventTypeException(
