@@ -52,7 +52,7 @@ internal class InboundConverter
                 },
                 t => t);
 
-    public Procedures.Abstractions.IRequest DeserializeRequest(Inbound inbound, object? rawInbound)
+    public IRequest DeserializeRequest(Inbound inbound, object? rawInbound)
     {
         var identifier = new InboundTypeIdentifier(inbound.Identifier, inbound.Version);
         if (!RequestTypesRegistry.TryGetValue(identifier, out var type))
@@ -73,7 +73,7 @@ internal class InboundConverter
                     $"Failed to deserialize request of type '{inbound.Identifier}' with version '{inbound.Version}'.");
             }
 
-            return (Procedures.Abstractions.IRequest)asRequest;
+            return (IRequest)asRequest;
         }
         catch (JsonException ex)
         {
